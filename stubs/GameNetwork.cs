@@ -1,7 +1,8 @@
 // Stand-in for the game's own assembly (the host program, not to be had here), part 1: the world's
 // networked objects (ZDO), their manager, zones, the scene of prefabs and live instances, and the
 // network itself. Plain stored state on one machine; nothing is sent over a wire. Methods that the
-// plugin patches are kept from being inlined into their callers, so the patches always run.
+// plugin patches (and GetPrefab and FindInstance, where the tests inject faults) are kept from being
+// inlined into their callers, so the patches always run.
 using System;
 using System.Collections.Generic;
 using System.Linq;
