@@ -57,12 +57,6 @@ net.Shutdown();
 
 void Spawn(string prefabName, float distance, params Type[] parts)
 {
-    if (scene.GetPrefab(prefabName.GetStableHashCode()) == null)
-    {
-        var prefab = new GameObject(prefabName);
-        prefab.SetActive(false);
-        foreach (Type part in parts) prefab.AddComponent(part);
-        scene.AddPrefab(prefab);
-    }
+    scene.AddPrefab(prefabName, parts);
     ZDOMan.instance.CreateNewZDO(new Vector3(distance, 0f, 0f), prefabName.GetStableHashCode());
 }

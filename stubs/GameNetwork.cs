@@ -201,9 +201,16 @@ public sealed class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void AddPrefab(GameObject prefab)
+    /// <summary>Registers a prefab of that name with those parts, unless the name is known already.
+    /// It stays inactive, as prefabs do, so its parts never wake.</summary>
+    public void AddPrefab(string name, params Type[] parts)
     {
-        m_prefabs[prefab.name.GetStableHashCode()] = prefab;
+        int hash = name.GetStableHashCode();
+        if (m_prefabs.ContainsKey(hash)) return;
+        var prefab = new GameObject(name);
+        prefab.SetActive(false);
+        foreach (Type part in parts) prefab.AddComponent(part);
+        m_prefabs[hash] = prefab;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -65,13 +65,7 @@ namespace CombatPrio.Tests
 
         internal ZDO Spawn(string prefabName, float x = 0f, params Type[] parts)
         {
-            if (Scene.GetPrefab(prefabName.GetStableHashCode()) == null)
-            {
-                GameObject prefab = Make(prefabName);
-                prefab.SetActive(false);
-                foreach (Type part in parts) prefab.AddComponent(part);
-                Scene.AddPrefab(prefab);
-            }
+            Scene.AddPrefab(prefabName, parts);
             return ZDOMan.instance.CreateNewZDO(new Vector3(x, 0f, 0f), prefabName.GetStableHashCode());
         }
 
