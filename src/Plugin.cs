@@ -42,12 +42,13 @@ namespace SolvoBex
             PatchInit.ApplyAll(_harmony);
             try
             {
-                // A failure here is ignored, so patching and live reload still start without the
+                // A failure here is logged, and patching and live reload still start without the
                 // commands.
                 CombatPrioCommands.Register();
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error("[Patch FAILED] Admin command registration: " + ex.Message);
             }
 
             // Watch the config files so .cfg edits take effect without a restart.

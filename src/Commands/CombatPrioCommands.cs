@@ -28,7 +28,7 @@ namespace SolvoBex.Commands
     internal static void Register()
     {
       if (_registered) return;
-      // Failures are swallowed and _registered stays false, so the next InitTerminal postfix tries
+      // Failures are logged and _registered stays false, so the next InitTerminal postfix tries
       // again.
       try
       {
@@ -38,8 +38,9 @@ namespace SolvoBex.Commands
           new Terminal.ConsoleEvent(Run));
         _registered = true;
       }
-      catch
+      catch (Exception ex)
       {
+        Log.Warn("[CombatPrio] Command registration failed (retried on next terminal init): " + ex.Message);
       }
     }
 
