@@ -10,11 +10,11 @@ using HarmonyLib;
 
 namespace SolvoBex
 {
-    [BepInPlugin("com.elleno.CombatPrio", "ELLENO Combat Priority", "1.3.1")]
+    [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
     // SoftDependency only orders load (dependencies before this plugin).
-    [BepInDependency("com.Fire.FiresGhettoNetworkMod", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.elleno.PlayerReplica", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.elleno.SiegeFreeze", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PluginInfo.FgnGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PluginInfo.ReplicaGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PluginInfo.SiegeFreezeGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         private Harmony? _harmony;
@@ -36,7 +36,7 @@ namespace SolvoBex
             // already-initialised state.
             Config.SettingChanged += OnSettingChanged;
 
-            _harmony = new Harmony("com.elleno.CombatPrio");
+            _harmony = new Harmony(PluginInfo.PLUGIN_GUID);
             // Patches go in only after the classifier and claim lists are compiled, so patched
             // code never sees empty lists on its first call.
             PatchInit.ApplyAll(_harmony);
@@ -62,7 +62,7 @@ namespace SolvoBex
                 Log.Error("[Patch FAILED] Server CFG live reload: " + ex.Message + " — Config Manager and restart still work.");
             }
 
-            Log.Info("ELLENO Combat Priority 1.3.1" +
+            Log.Info(PluginInfo.PLUGIN_NAME + " " + PluginInfo.PLUGIN_VERSION +
                 " loaded. Send order Player→Ram→Proj→Combat→Rest is " + (Cfg.Enabled.Value ? "ON" : "OFF") +
                 ". Abandoned ram claim is " + (Cfg.AbandonedClaimEnabled.Value ? "ON" : "OFF") +
                 " (" + (string.IsNullOrWhiteSpace(Cfg.AbandonedClaimExactNames.Value) ? "no ram names" : "names set") + ")." +

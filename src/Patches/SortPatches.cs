@@ -21,7 +21,7 @@ namespace SolvoBex.Patches
         [HarmonyPatch(typeof(ZDOMan), "ServerSortSendZDOS")]
         [HarmonyPostfix]
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("com.Fire.FiresGhettoNetworkMod", "com.elleno.PlayerReplica", "com.elleno.SiegeFreeze")]
+        [HarmonyAfter(PluginInfo.FgnGuid, PluginInfo.ReplicaGuid, PluginInfo.SiegeFreezeGuid)]
         private static void ServerSortSendZDOS_Postfix(List<ZDO> objects)
         {
             Partition(objects, true);
@@ -30,7 +30,7 @@ namespace SolvoBex.Patches
         [HarmonyPatch(typeof(ZDOMan), "ClientSortSendZDOS")]
         [HarmonyPostfix]
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("com.Fire.FiresGhettoNetworkMod", "com.elleno.PlayerReplica", "com.elleno.SiegeFreeze")]
+        [HarmonyAfter(PluginInfo.FgnGuid, PluginInfo.ReplicaGuid, PluginInfo.SiegeFreezeGuid)]
         private static void ClientSortSendZDOS_Postfix(List<ZDO> objects)
         {
             Partition(objects, false);

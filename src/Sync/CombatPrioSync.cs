@@ -8,10 +8,10 @@ namespace SolvoBex.Sync
         /// ModRequired false lets clients without this plugin connect. The version matches the
         /// BepInPlugin attribute.
         /// </summary>
-        internal static readonly ConfigSync Instance = new ConfigSync("com.elleno.CombatPrio")
+        internal static readonly ConfigSync Instance = new ConfigSync(PluginInfo.PLUGIN_GUID)
         {
-            DisplayName = "ELLENO Combat Priority",
-            CurrentVersion = "1.3.1",
+            DisplayName = PluginInfo.PLUGIN_NAME,
+            CurrentVersion = PluginInfo.PLUGIN_VERSION,
             ModRequired = false,
         };
     }
