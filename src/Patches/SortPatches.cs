@@ -58,7 +58,7 @@ namespace SolvoBex.Patches
             new List<ZDO>(512),  // Rank.Rest
         };
 
-        private static readonly int[] Counts = new int[5];
+        private static readonly int[] Counts = new int[CombatClassifier.RankCount];
 
         private static void Partition(List<ZDO> objects, bool server)
         {
@@ -72,14 +72,14 @@ namespace SolvoBex.Patches
 
             try
             {
-                for (int b = 0; b < 5; b++)
+                for (int b = 0; b < CombatClassifier.RankCount; b++)
                 {
                     Buckets[b].Clear();
                     Counts[b] = 0;
                 }
 
                 bool hadAlreadySorted = true;
-                byte prev = (byte)0;
+                byte prev = CombatClassifier.Player;
 
                 for (int i = 0; i < n; i++)
                 {
@@ -87,7 +87,7 @@ namespace SolvoBex.Patches
                     byte rank = CombatClassifier.Of(z);
                     // Any rank past Rest is folded into Rest so the bucket index stays within
                     // 0..4.
-                    if (rank >= 5) rank = 4;
+                    if (rank >= CombatClassifier.RankCount) rank = CombatClassifier.Rest;
                     // Tracks whether ranks were already non-decreasing; e.g. 0,0,1,4 needs no
                     // rewrite, while 0,4,1 does.
                     if (rank < prev) hadAlreadySorted = false;
@@ -102,7 +102,7 @@ namespace SolvoBex.Patches
                 if (!hadAlreadySorted)
                 {
                     int w = 0;
-                    for (int b = 0; b < 5; b++)
+                    for (int b = 0; b < CombatClassifier.RankCount; b++)
                     {
                         List<ZDO> bucket = Buckets[b];
                         int bc = bucket.Count;
@@ -114,10 +114,10 @@ namespace SolvoBex.Patches
                 }
 
                 // Counts are passed in the order Note expects: players, rams, combat, projectiles,
-                // rest, so indexes 3 and 2 are swapped on purpose.
+                // rest, so Combat and Projectile are swapped on purpose.
                 PrioDiagnostics.Note(server, objects, n,
-                    Counts[0], Counts[1], Counts[3],
-                    Counts[2], Counts[4],
+                    Counts[CombatClassifier.Player], Counts[CombatClassifier.Ram], Counts[CombatClassifier.Combat],
+                    Counts[CombatClassifier.Projectile], Counts[CombatClassifier.Rest],
                     !hadAlreadySorted);
             }
             catch (System.Exception ex)
