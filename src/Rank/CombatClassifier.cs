@@ -15,11 +15,11 @@ namespace SolvoBex.Rank
     {
         // Tier constants, in send order: player > ram > projectile >
         // combat structure > everything else.
-        internal const byte Player = 0;
         /// <summary>
         /// A lower value is sent earlier. RankCount is Rest + 1 and must stay in step with the
         /// tiers.
         /// </summary>
+        internal const byte Player = 0;
         internal const byte Ram = 1;
         internal const byte Projectile = 2;
         internal const byte Combat = 3;
@@ -189,7 +189,7 @@ namespace SolvoBex.Rank
             }
 
             // Prioritized ZDOs ride the combat rank.
-            if (zdo.Type == global::ZDO.ObjectType.Prioritized)
+            if (zdo.Type == ZDO.ObjectType.Prioritized)
             {
                 return Combat;
             }
