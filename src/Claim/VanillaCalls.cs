@@ -14,7 +14,7 @@ namespace SolvoBex.Claim
     private static readonly Func<Chair, Humanoid, bool> ChairInUseDistanceFn =
       AccessTools.MethodDelegate<Func<Chair, Humanoid, bool>>(
         AccessTools.Method(typeof(Chair), "InUseDistance",
-          new Type[] { typeof(Humanoid) }, null), null, true);
+          new Type[] { typeof(Humanoid) }));
 
     // Chair.m_lastSitTime is a private STATIC float; harmony reflection, no delegate use.
     private static readonly FieldInfo ChairLastSitTimeField =
@@ -25,7 +25,7 @@ namespace SolvoBex.Claim
     /// </summary>
     private static readonly Action<Vagon> VagonDetachFn =
       AccessTools.MethodDelegate<Action<Vagon>>(
-        AccessTools.Method(typeof(Vagon), "Detach", Type.EmptyTypes, null), null, true);
+        AccessTools.Method(typeof(Vagon), "Detach", Type.EmptyTypes));
 
     internal static ZNetView GetView(Component component)
     {
